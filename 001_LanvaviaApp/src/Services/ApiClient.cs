@@ -15,7 +15,8 @@ public class ApiClient : IApiClient
         _authState = authState;
         _logger = logger;
 
-        var baseUrl = "https://teamtracker.example";
+        // LANVAVIA_API_URL points the app at another team-tracker server, such as a local one.
+        var baseUrl = Environment.GetEnvironmentVariable("LANVAVIA_API_URL") ?? "https://teamtracker.example";
 
         var handler = new HttpClientHandler();
         _httpClient = new HttpClient(handler)

@@ -1,0 +1,6 @@
+namespace Lanvavia.App.Models;
+
+public class TeamOnlineRequest
+{
+    public bool IsOnline { get; set; }
+}

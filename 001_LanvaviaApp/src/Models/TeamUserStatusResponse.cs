@@ -1,0 +1,6 @@
+namespace Lanvavia.App.Models;
+
+public class TeamUserStatusResponse
+{
+    public bool IsOnline { get; set; }
+}
