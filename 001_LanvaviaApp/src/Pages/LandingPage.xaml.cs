@@ -32,6 +32,9 @@ public partial class LandingPage : ContentPage
     {
         base.OnDisappearing();
         _isAnimating = false;
+        // Ends the running fade now, so its loop stops before the page can appear again and start
+        // a second loop that would abort this one's fades, and be aborted by it, without end.
+        this.AbortAnimation("BackgroundGradientAnimation");
     }
     private async Task AnimateBackground()
     {
@@ -45,8 +48,8 @@ public partial class LandingPage : ContentPage
 
         int index = 0;
 
-        // The flag is checked only between steps, so after the page disappears the running
-        // five-second fade still finishes before the loop ends.
+        // The flag is checked only between steps; OnDisappearing aborts the running fade, so the
+        // loop ends as soon as the page disappears.
         while (_isAnimating)
         {
             var (startColor, endColor) = colors[index];
