@@ -23,7 +23,7 @@ public sealed class TrackerServerFixture : IAsyncDisposable
 
     public TrackerServerFixture()
     {
-        _server = TeamTrackerServer.Server.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        _server = TeamTrackerServer.Server.Create(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" });
         _server.StartAsync().GetAwaiter().GetResult();
         Url = _server.Urls.First();
         Environment.SetEnvironmentVariable("LANVAVIA_API_URL", Url);
