@@ -83,8 +83,19 @@ public class LanvaviaMapHandler : ViewHandler<LanvaviaMap, MapView>
         uiSettings.MyLocationButtonEnabled = false;
     }
 
+    /// <summary>
+    /// Turns the four controls that OnMapReady turns off on or off together.
+    /// </summary>
     public static void MapSetUiControls(LanvaviaMapHandler handler, LanvaviaMap map, object? args)
     {
+        if (handler._googleMap == null) return;
+        if (args is not object[] arr || arr.Length == 0 || arr[0] is not bool enabled) return;
+
+        var uiSettings = handler._googleMap.UiSettings;
+        uiSettings.ZoomControlsEnabled = enabled;
+        uiSettings.CompassEnabled = enabled;
+        uiSettings.MapToolbarEnabled = enabled;
+        uiSettings.MyLocationButtonEnabled = enabled;
     }
 
     public static void MapSetMarkers(LanvaviaMapHandler handler, LanvaviaMap map, object? args)
@@ -240,13 +251,18 @@ public class LanvaviaMapHandler : ViewHandler<LanvaviaMap, MapView>
     }
 
     /// <summary>
-    /// This clears only the markers and leaves the animators running on markers that have been
-    /// removed.
+    /// This clears the markers and cancels their bounce animators, which would otherwise keep
+    /// repositioning markers that have been removed.
     /// </summary>
     public static void MapClearMarkers(LanvaviaMapHandler handler, LanvaviaMap map, object? args)
     {
         handler._googleMap?.Clear();
         handler._markers.Clear();
+        foreach (var animator in handler._animators.Values)
+        {
+            animator.Cancel();
+        }
+        handler._animators.Clear();
     }
 
     /// <summary>
