@@ -155,6 +155,60 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
     }
 
     /// <summary>
+    /// Google's sign-in as the test decides it, keeping the user in AuthState as
+    /// AndroidAuthService does.
+    /// </summary>
+    private sealed class GoogleSignIn : IAuthService
+    {
+        private readonly AuthState _authState;
+        public bool Accepts;
+
+        public GoogleSignIn(AuthState authState) => _authState = authState;
+
+        public bool IsSignedIn => _authState.IsSignedIn;
+        public AuthUser? CurrentUser => _authState.CurrentUser;
+
+        public Task<bool> SignInAsync()
+        {
+            if (Accepts) _authState.CurrentUser = new AuthUser { JwtToken = "t", TeamName = Stars };
+            return Task.FromResult(Accepts);
+        }
+
+        public Task SignOutAsync()
+        {
+            _authState.CurrentUser = null;
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task TeamSignInTellsOfAFailureClosesOnSuccessAndLogoutDeselectsTheTeam()
+    {
+        await BringStarsOnlineAsync();
+        GoogleSignIn? google = null;
+        var phone = Start(services => services.AddSingleton<IAuthService>(sp => google = new GoogleSignIn(sp.GetRequiredService<AuthState>())));
+        PickStars();
+
+        phone.Run("tap BurgerIconPath");
+        phone.Run("tap Team sign-in");
+        Assert.StartsWith("[TeamSigninPage]", Screen);
+        phone.Run("tap Sign in with Google");
+        Assert.Contains("label: Sign-in failed. Only registered team members can sign in.", Screen);
+
+        google!.Accepts = true;
+        phone.Run("tap Sign in with Google");
+        Assert.StartsWith("[HomePage]", Screen);
+        phone.Run("tap BurgerIconPath");
+        Assert.Contains("button: My Team", Screen);
+        Assert.DoesNotContain("button: Team sign-in", Screen);
+
+        phone.Run("tap Logout");
+        Assert.DoesNotContain($"label: {Stars}", Screen);
+        phone.Run("tap BurgerIconPath");
+        Assert.Contains("button: Team sign-in", Screen);
+    }
+
+    /// <summary>
     /// The mock's teams, with a live view that the test decides.
     /// </summary>
     private sealed class LiveTeams : ITeamService
