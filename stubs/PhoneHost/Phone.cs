@@ -18,13 +18,13 @@ public sealed class Phone : IDisposable
     private IMauiContext _context = null!;
     private Window _window = null!;
 
-    public Application App { get; private set; } = null!;
+    private Application _app = null!;
 
     /// <summary>
     /// How long a command is given to finish its animations and server calls before the page is
     /// read.
     /// </summary>
-    public TimeSpan Settle { get; set; } = TimeSpan.FromMilliseconds(500);
+    private static readonly TimeSpan Settle = TimeSpan.FromMilliseconds(500);
 
     /// <summary>
     /// Starts the app; services, when given, may replace a registration, as a test does.
@@ -44,16 +44,16 @@ public sealed class Phone : IDisposable
         var mauiApp = builder.Build();
 
         phone._loop.Invoke(() => phone.Open(mauiApp.Services));
-        Thread.Sleep(phone.Settle);
+        Thread.Sleep(Settle);
         return phone;
     }
 
     private bool Open(IServiceProvider services)
     {
         _context = new MauiContext(services);
-        App = (Application)services.GetRequiredService<IApplication>();
-        App.Handler = new StandInHandler(_context);
-        _window = (Window)((IApplication)App).CreateWindow(new ActivationState(_context));
+        _app = (Application)services.GetRequiredService<IApplication>();
+        _app.Handler = new StandInHandler(_context);
+        _window = (Window)((IApplication)_app).CreateWindow(new ActivationState(_context));
         _window.Handler = new StandInHandler(_context);
         // As a platform's Shell renderer does, the content in front gets its page.
         var shell = (Shell)_window.Page!;
@@ -86,7 +86,7 @@ public sealed class Phone : IDisposable
         {
             case "tap": _loop.Invoke(() => Tap(argument)); break;
             case "pick": _loop.Invoke(() => Pick(argument)); break;
-            case "open": _loop.Invoke(() => { App.SendOnAppLinkRequestReceived(new Uri(argument)); return true; }); break;
+            case "open": _loop.Invoke(() => { _app.SendOnAppLinkRequestReceived(new Uri(argument)); return true; }); break;
             case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(argument, CultureInfo.InvariantCulture))); return;
             case "show": return;
             default: Console.WriteLine($"unknown command: {parts[0]} (tap NAME, pick TEXT, open URI, wait SECONDS, show)"); return;
