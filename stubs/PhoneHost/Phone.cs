@@ -1,5 +1,6 @@
-// Stand-in for the phone: starts the shared app as Droid/MauiProgram.cs does, less what only
-// Android has, opens its window without a platform, and takes typed taps on the page in front.
+// Stand-in for the phone: starts the shared app as Droid/MauiProgram.cs does, with stand-ins for
+// Google's sign-in and the location service and without analytics, opens its window without a
+// platform, and takes typed taps on the page in front.
 using System.Globalization;
 using System.Reflection;
 using Lanvavia.App;
@@ -40,6 +41,8 @@ public sealed class Phone : IDisposable
             .UseSharedMauiApp()
             .ConfigureMauiHandlers(handlers => handlers.AddHandler<LanvaviaMap, MapHandler>());
         builder.Services.AddSingleton<ITeamService, TeamService>();
+        builder.Services.AddSingleton<IAuthService, GoogleSignIn>();
+        builder.Services.AddSingleton<ILocationManager, LocationService>();
         services?.Invoke(builder.Services);
         var mauiApp = builder.Build();
 
@@ -84,8 +87,8 @@ public sealed class Phone : IDisposable
         var argument = parts.Length > 1 ? parts[1].Trim() : "";
         switch (parts[0])
         {
-            case "tap": _loop.Invoke(() => Tap(argument)); break;
-            case "pick": _loop.Invoke(() => Pick(argument)); break;
+            case "tap": Until(() => Tap(argument), $"nothing to tap: {argument}"); break;
+            case "pick": Until(() => Pick(argument), $"no row: {argument}"); break;
             case "open": _loop.Invoke(() => { _app.SendOnAppLinkRequestReceived(new Uri(argument)); return true; }); break;
             case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(argument, CultureInfo.InvariantCulture))); return;
             case "show": return;
@@ -95,12 +98,30 @@ public sealed class Phone : IDisposable
     }
 
     /// <summary>
+    /// As a person waits for what they mean to tap to show up, a command whose target is not on
+    /// the page yet is tried again for up to 5 seconds.
+    /// </summary>
+    private void Until(Func<bool> command, string complaint)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (!_loop.Invoke(command))
+        {
+            if (DateTime.UtcNow > deadline)
+            {
+                Console.WriteLine(complaint);
+                return;
+            }
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>
     /// The page in front: the top modal page, else the Shell's page.
     /// </summary>
     public Page FrontPage => _loop.Invoke(() => _window.Navigation.ModalStack.LastOrDefault() ?? ((Shell)_window.Page!).CurrentPage);
 
     /// <summary>
-    /// The page's type and the text of its visible labels, buttons, entries and list rows.
+    /// The page's type and the text of its visible labels, buttons, entries, switches and list rows.
     /// </summary>
     public List<string> Screen() => _loop.Invoke(() =>
     {
@@ -113,6 +134,7 @@ public sealed class Phone : IDisposable
                 case Label { Text.Length: > 0 } label: lines.Add($"  label: {label.Text}"); break;
                 case Button button: lines.Add($"  button: {button.Text}"); break;
                 case Entry entry: lines.Add($"  entry: {entry.Text}"); break;
+                case Switch toggle: lines.Add($"  switch: {toggle.IsToggled}"); break;
                 case ListView list: lines.AddRange(Rows(list).Select(r => $"  row: {r.Text}")); break;
             }
         }
@@ -127,9 +149,20 @@ public sealed class Phone : IDisposable
         var named = NameScope.GetNameScope(page)?.FindByName(name);
         var target = Tree(page).FirstOrDefault(e => ReferenceEquals(named, e))
             ?? Tree(page).FirstOrDefault(e => e is Button b && b.Text == name || e is Label l && l.Text == name);
+        // As on a phone, a disabled control takes no tap.
+        if (target is VisualElement { IsEnabled: false })
+        {
+            Console.WriteLine($"disabled: {name}");
+            return true;
+        }
         if (target is Button button)
         {
             button.SendClicked();
+            return true;
+        }
+        if (target is Switch toggle)
+        {
+            toggle.IsToggled = !toggle.IsToggled;
             return true;
         }
         // A tap reaches the nearest element, itself or around it, that has a tap gesture.
@@ -142,7 +175,6 @@ public sealed class Phone : IDisposable
                 return true;
             }
         }
-        Console.WriteLine($"nothing to tap: {name}");
         return false;
     }
 
@@ -156,7 +188,6 @@ public sealed class Phone : IDisposable
                 return true;
             }
         }
-        Console.WriteLine($"no row: {text}");
         return false;
     }
 

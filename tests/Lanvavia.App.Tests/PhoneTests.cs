@@ -29,6 +29,26 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
     private string Screen => string.Join("\n", _phone!.Screen());
 
     /// <summary>
+    /// What comes from the server, and the page that a navigation brings, arrive on their own time,
+    /// so the assertions on them are tried again for up to 5 seconds.
+    /// </summary>
+    private static void Eventually(Action assertions)
+    {
+        for (var tries = 50; ; tries--)
+        {
+            try
+            {
+                assertions();
+                return;
+            }
+            catch (Xunit.Sdk.XunitException) when (tries > 0)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    /// <summary>
     /// Signs the members in through the server, sets them online and posts their points.
     /// </summary>
     private static async Task<List<IServiceProvider>> BringOnlineAsync(params (string Email, double Latitude, double Longitude)[] members)
@@ -60,17 +80,17 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
     public void LandingLeadsToTheMapAndToTheContactCard()
     {
         var phone = Start();
-        Assert.StartsWith("[LandingPage]", Screen);
+        Eventually(() => Assert.StartsWith("[LandingPage]", Screen));
 
         phone.Run("tap Enquire");
-        Assert.StartsWith("[ContactModalPage]", Screen);
+        Eventually(() => Assert.StartsWith("[ContactModalPage]", Screen));
         phone.Run("tap Open WhatsApp");
         Assert.Contains("browser: https://wa.me/27000000000", _output.ToString());
         phone.Run("tap ✕");
-        Assert.StartsWith("[LandingPage]", Screen);
+        Eventually(() => Assert.StartsWith("[LandingPage]", Screen));
 
         phone.Run("tap Track Teams");
-        Assert.StartsWith("[HomePage]", Screen);
+        Eventually(() => Assert.StartsWith("[HomePage]", Screen));
     }
 
     [Fact]
@@ -81,15 +101,18 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
 
         phone.Run("tap Track Teams");
         phone.Run("tap Teams");
-        Assert.Contains($"row: {Stars}", Screen);
+        Eventually(() => Assert.Contains($"row: {Stars}", Screen));
         phone.Run($"pick {Stars}");
 
-        Assert.Contains($"label: {Stars}", Screen);
-        var map = _output.ToString();
-        Assert.Contains("map: 2 marker(s)", map);
-        Assert.Matches($"marker \\S+ \"{Stars}\" at -33.9249,18.4241 colour #FF2DB2 first\n", map);
-        Assert.Matches($"marker \\S+ \"{Stars}\" at -33.921,18.419 colour #FF2DB2\n", map);
-        Assert.Contains("map: camera moves to -33.9249,18.4241 zoom 17", map);
+        Eventually(() =>
+        {
+            Assert.Contains($"label: {Stars}", Screen);
+            var map = _output.ToString();
+            Assert.Contains("map: 2 marker(s)", map);
+            Assert.Matches($"marker \\S+ \"{Stars}\" at -33.9249,18.4241 colour #FF2DB2 first\n", map);
+            Assert.Matches($"marker \\S+ \"{Stars}\" at -33.921,18.419 colour #FF2DB2\n", map);
+            Assert.Contains("map: camera moves to -33.9249,18.4241 zoom 17", map);
+        });
 
         foreach (var member in members)
         {
@@ -97,8 +120,11 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
         }
         phone.Run("wait 10.5");
 
-        Assert.DoesNotContain($"label: {Stars}", Screen);
-        Assert.EndsWith("map: 0 marker(s)", _output.ToString().TrimEnd());
+        Eventually(() =>
+        {
+            Assert.EndsWith("map: 0 marker(s)", _output.ToString().TrimEnd());
+            Assert.DoesNotContain($"label: {Stars}", Screen);
+        });
     }
 
     [Fact]
@@ -109,7 +135,8 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
         PickStars();
 
         phone.Run("tap Share");
-        var link = Assert.Single(_phone!.Screen(), l => l.StartsWith("  entry: "))["  entry: ".Length..];
+        var link = "";
+        Eventually(() => link = Assert.Single(_phone!.Screen(), l => l.StartsWith("  entry: http"))["  entry: ".Length..]);
         Assert.StartsWith($"{_server.Url}/home/track?token=", link);
         var escaped = Uri.EscapeDataString(link);
 
@@ -133,8 +160,8 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
         var phone = Start();
 
         phone.Run($"open lanvavia://track?token={share.Url.Split("token=")[1]}");
+        Eventually(() => Assert.Contains($"label: {Stars}", Screen));
         Assert.StartsWith("[HomePage]", Screen);
-        Assert.Contains($"label: {Stars}", Screen);
 
         phone.Run("open lanvavia://track?token=unknown");
         Assert.Contains($"label: {Stars}", Screen);
@@ -155,49 +182,31 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
     }
 
     /// <summary>
-    /// Google's sign-in as the test decides it, keeping the user in AuthState as
-    /// AndroidAuthService does.
+    /// Opens the Team sign-in card from the map's menu and signs in with the account that the
+    /// Google sign-in stand-in is given.
     /// </summary>
-    private sealed class GoogleSignIn : IAuthService
+    private void SignInFromTheMap(string? account)
     {
-        private readonly AuthState _authState;
-        public bool Accepts;
-
-        public GoogleSignIn(AuthState authState) => _authState = authState;
-
-        public bool IsSignedIn => _authState.IsSignedIn;
-        public AuthUser? CurrentUser => _authState.CurrentUser;
-
-        public Task<bool> SignInAsync()
-        {
-            if (Accepts) _authState.CurrentUser = new AuthUser { JwtToken = "t", TeamName = Stars };
-            return Task.FromResult(Accepts);
-        }
-
-        public Task SignOutAsync()
-        {
-            _authState.CurrentUser = null;
-            return Task.CompletedTask;
-        }
+        Environment.SetEnvironmentVariable("LANVAVIA_GOOGLE_ACCOUNT", account);
+        _phone!.Run("tap BurgerIconPath");
+        _phone.Run("tap Team sign-in");
+        Eventually(() => Assert.StartsWith("[TeamSigninPage]", Screen));
+        _phone.Run("tap Sign in with Google");
     }
 
     [Fact]
     public async Task TeamSignInTellsOfAFailureClosesOnSuccessAndLogoutDeselectsTheTeam()
     {
         await BringStarsOnlineAsync();
-        GoogleSignIn? google = null;
-        var phone = Start(services => services.AddSingleton<IAuthService>(sp => google = new GoogleSignIn(sp.GetRequiredService<AuthState>())));
+        var phone = Start();
         PickStars();
 
-        phone.Run("tap BurgerIconPath");
-        phone.Run("tap Team sign-in");
-        Assert.StartsWith("[TeamSigninPage]", Screen);
-        phone.Run("tap Sign in with Google");
-        Assert.Contains("label: Sign-in failed. Only registered team members can sign in.", Screen);
+        SignInFromTheMap("nobody@example.org");
+        Eventually(() => Assert.Contains("label: Sign-in failed. Only registered team members can sign in.", Screen));
+        phone.Run("tap ✕");
 
-        google!.Accepts = true;
-        phone.Run("tap Sign in with Google");
-        Assert.StartsWith("[HomePage]", Screen);
+        SignInFromTheMap("captain@stars.example");
+        Eventually(() => Assert.StartsWith("[HomePage]", Screen));
         phone.Run("tap BurgerIconPath");
         Assert.Contains("button: My Team", Screen);
         Assert.DoesNotContain("button: Team sign-in", Screen);
@@ -206,6 +215,61 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
         Assert.DoesNotContain($"label: {Stars}", Screen);
         phone.Run("tap BurgerIconPath");
         Assert.Contains("button: Team sign-in", Screen);
+    }
+
+    [Fact]
+    public async Task MyTeamShowsTheServersStatusAndTheSwitchTakesTheMemberOffline()
+    {
+        var members = await BringStarsOnlineAsync();
+        var phone = Start();
+        phone.Run("tap Track Teams");
+        SignInFromTheMap("captain@stars.example");
+        phone.Run("tap BurgerIconPath");
+        phone.Run("tap My Team");
+
+        Eventually(() =>
+        {
+            Assert.StartsWith("[MyTeamPage]", Screen);
+            Assert.Contains($"label: {Stars}", Screen);
+            Assert.Contains("switch: True\n  label: Online", Screen);
+        });
+
+        phone.Run("tap OnlineToggle");
+        Eventually(() =>
+        {
+            Assert.Contains("switch: False\n  label: Offline", Screen);
+            Assert.Contains("location: tracking stopped", _output.ToString());
+        });
+        Assert.False(await members[0].GetRequiredService<ITeamService>().GetMyStatusAsync());
+
+        phone.Run("tap BurgerIconPath");
+        phone.Run("tap Logout");
+        Eventually(() => Assert.StartsWith("[HomePage]", Screen));
+        phone.Run("tap BurgerIconPath");
+        Assert.Contains("button: Team sign-in", Screen);
+    }
+
+    [Theory]
+    [InlineData(TrackerServerFixture.StarsId)]
+    [InlineData("a-team-that-is-not-online")]
+    public async Task SignInRestoresTheSavedTeamOnlyWhileItIsOnline(string savedId)
+    {
+        await BringStarsOnlineAsync();
+        var phone = Start();
+        Preferences.Default.Set("SelectedTeamId", savedId);
+        Preferences.Default.Set("SelectedTeamName", Stars);
+        phone.Run("tap Track Teams");
+
+        SignInFromTheMap("captain@stars.example");
+
+        var online = savedId == TrackerServerFixture.StarsId;
+        Eventually(() =>
+        {
+            Assert.Equal(online, Screen.Contains($"label: {Stars}"));
+            Assert.Equal(online, _output.ToString().Contains("map: 2 marker(s)"));
+            Assert.Equal(online, Preferences.Default.ContainsKey("SelectedTeamId"));
+            Assert.Equal(online, Preferences.Default.ContainsKey("SelectedTeamName"));
+        });
     }
 
     /// <summary>
@@ -240,15 +304,19 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
         phone.Run("tap Teams");
         phone.Run("pick Mock Team A");
 
-        Assert.DoesNotContain("label: Mock Team A", Screen);
-        Assert.DoesNotContain("button: Share", Screen);
-        Assert.Null(Preferences.Default.Get<string?>("SelectedTeamId", null));
-        Assert.Null(Preferences.Default.Get<string?>("SelectedTeamName", null));
+        Eventually(() =>
+        {
+            Assert.Null(Preferences.Default.Get<string?>("SelectedTeamId", null));
+            Assert.Null(Preferences.Default.Get<string?>("SelectedTeamName", null));
+            Assert.DoesNotContain("label: Mock Team A", Screen);
+            Assert.DoesNotContain("button: Share", Screen);
+        });
     }
 
     public void Dispose()
     {
         _phone?.Dispose();
+        Environment.SetEnvironmentVariable("LANVAVIA_GOOGLE_ACCOUNT", null);
         Console.SetOut(_console);
     }
 }
