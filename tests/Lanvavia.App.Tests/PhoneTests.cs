@@ -272,6 +272,21 @@ public sealed class PhoneTests : IClassFixture<TrackerServerFixture>, IDisposabl
         });
     }
 
+    [Fact]
+    public async Task SignedOutViewersTeamIsStillPolledAfterACardIsClosed()
+    {
+        await BringStarsOnlineAsync();
+        var phone = Start();
+        PickStars();
+        phone.Run("tap BurgerIconPath");
+        phone.Run("tap Team sign-in");
+        var before = _output.ToString().Length;
+
+        phone.Run("tap ✕");
+
+        Eventually(() => Assert.Contains("map: 2 marker(s)", _output.ToString()[before..]));
+    }
+
     /// <summary>
     /// The mock's teams, with a live view that the test decides.
     /// </summary>

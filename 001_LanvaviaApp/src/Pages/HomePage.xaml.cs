@@ -133,7 +133,7 @@ public partial class HomePage : ContentPage, IQueryAttributable
         }
         
         // 3. Start polling for team data if we have one (after restoring state)
-        if (_authState.IsSignedIn && !string.IsNullOrEmpty(_currentTeamId))
+        if (!string.IsNullOrEmpty(_currentTeamId))
         {
             // StartPolling cancels any loop already running, so appearing again does not stack
             // pollers.
