@@ -131,6 +131,11 @@ public partial class HomePage : ContentPage, IQueryAttributable
             // rather than adding a second one.
             await LocateUserAndCenterAsync();
         }
+        else
+        {
+            // OnDisappearing stopped the loop; the camera stays where the user or the team left it.
+            StartLocationUpdates();
+        }
         
         // 3. Start polling for team data if we have one (after restoring state)
         if (!string.IsNullOrEmpty(_currentTeamId))
@@ -201,10 +206,11 @@ public partial class HomePage : ContentPage, IQueryAttributable
         // two loops would both push updates.
         StopLocationUpdates();
         _myLocationCts = new CancellationTokenSource();
+        var token = _myLocationCts.Token;
         
         _ = Task.Run(async () => 
         {
-            await UserLocationPollingLoop(_myLocationCts.Token);
+            await UserLocationPollingLoop(token);
         });
     }
 
@@ -459,8 +465,8 @@ public partial class HomePage : ContentPage, IQueryAttributable
                 MenuContainer.ScaleTo(0.8, 250, Easing.CubicOut)
             );
             // The menu is hidden only after the fade finishes. A transparent menu would otherwise
-            // still catch taps.
-            MenuContainer.IsVisible = false;
+            // still catch taps. A tap that reopened it during the fade keeps it shown.
+            if (!_isMenuOpen) MenuContainer.IsVisible = false;
         }
         else
         {
@@ -639,11 +645,12 @@ public partial class HomePage : ContentPage, IQueryAttributable
 
         _pollingCts = new CancellationTokenSource();
         _isPolling = true;
+        var token = _pollingCts.Token;
 
         // Run the loop in a background task (non-blocking)
         _ = Task.Run(async () => 
         {
-            await PollingLoop(teamId, _pollingCts.Token);
+            await PollingLoop(teamId, token);
         });
     }
 

@@ -167,8 +167,8 @@ public partial class MyTeamPage : global::Microsoft.Maui.Controls.ContentPage
             );
             
             // The menu is hidden only after the fade completes, so it stays visible while it
-            // animates out.
-            MenuContainer.IsVisible = false;
+            // animates out, and not at all if a tap reopened it meanwhile.
+            if (!_isMenuOpen) MenuContainer.IsVisible = false;
         }
         else
         {
