@@ -62,6 +62,12 @@ public class LanvaviaMapHandler : ViewHandler<LanvaviaMap, MapView>
 
     protected override void DisconnectHandler(MapView platformView)
     {
+        // The bounce animators repeat without end, so they are cancelled or they outlive the map.
+        foreach (var animator in _animators.Values)
+        {
+            animator.Cancel();
+        }
+        _animators.Clear();
         platformView.OnPause();
         platformView.OnDestroy();
         _mapCallback = null;
@@ -137,6 +143,13 @@ public class LanvaviaMapHandler : ViewHandler<LanvaviaMap, MapView>
                 // Update existing
                 existingMarker.Position = new LatLng(markerData.Latitude, markerData.Longitude);
                 existingMarker.Title = markerData.Title;
+
+                // A marker that is no longer first stops bouncing and rests on its point again.
+                if (!markerData.IsFirst && handler._animators.Remove(markerData.Id, out var animator))
+                {
+                    animator.Cancel();
+                    existingMarker.SetAnchor(0.5f, 1.0f);
+                }
                 
                 // If it's a new info window request (e.g. Current User)
                 if (markerData.ShowInfoWindow && !existingMarker.IsInfoWindowShown)

@@ -115,6 +115,9 @@ public class LocationService : Service
             .SetFastestInterval(5000) // 5 seconds
             .SetPriority(Android.Gms.Location.LocationRequest.PriorityHighAccuracy);
 
+        // A start while already tracking removes the callback registered before, so only one
+        // keeps sending and OnDestroy can remove it.
+        if (_locationCallback != null) _fusedLocationClient?.RemoveLocationUpdates(_locationCallback);
         _locationCallback = new LocationCallbackImplementation(this);
         
         if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.AccessFineLocation) == Permission.Granted)
@@ -186,7 +189,10 @@ public class LocationService : Service
                      }
                      catch (System.Exception)
                      {
-                         // Ignore updates errors
+                         // A failed upload forgets the point, so the same position is sent again
+                         // with the next update rather than filtered as a repeat.
+                         _lastLat = null;
+                         _lastLng = null;
                      }
                  }
              }
