@@ -62,12 +62,8 @@ public class LanvaviaMapHandler : ViewHandler<LanvaviaMap, MapView>
 
     protected override void DisconnectHandler(MapView platformView)
     {
-        // The bounce animators repeat without end, so they are cancelled or they outlive the map.
-        foreach (var animator in _animators.Values)
-        {
-            animator.Cancel();
-        }
-        _animators.Clear();
+        // The markers and their endless bounce animators are released, so they do not outlive the map.
+        MapClearMarkers(this, VirtualView, null);
         platformView.OnPause();
         platformView.OnDestroy();
         _mapCallback = null;
