@@ -4,7 +4,7 @@ using Microsoft.Maui.Controls.Shapes;
 
 namespace Lanvavia.App.Pages;
 
-public partial class MyTeamPage : global::Microsoft.Maui.Controls.ContentPage
+public partial class MyTeamPage : ContentPage
 {
     private readonly ITeamService _teamService;
     private readonly AuthState _authState;
