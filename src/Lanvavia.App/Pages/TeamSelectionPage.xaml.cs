@@ -1,21 +1,24 @@
 using System;
+using System.Collections.ObjectModel;
+using Lanvavia.App.Models;
+using Lanvavia.App.Services;
 using Microsoft.Maui.Controls;
 
 namespace Lanvavia.App.Pages;
 
 public partial class TeamSelectionPage : ContentPage
 {
-    private readonly Services.ITeamService _teamService;
-    private readonly System.Action<Models.TeamSummary> _onTeamSelected;
+    private readonly ITeamService _teamService;
+    private readonly Action<TeamSummary> _onTeamSelected;
     private ActivityIndicator _loadingIndicator;
 
     /// <summary>
     /// The list is bound to this instance, so replacing it after construction would not refresh the
     /// list; add to it instead.
     /// </summary>
-    public System.Collections.ObjectModel.ObservableCollection<Models.TeamSummary> Teams { get; set; } = new();
+    public ObservableCollection<TeamSummary> Teams { get; set; } = new();
 
-    public TeamSelectionPage(Services.ITeamService teamService, System.Action<Models.TeamSummary> onTeamSelected)
+    public TeamSelectionPage(ITeamService teamService, Action<TeamSummary> onTeamSelected)
     {
         _teamService = teamService;
         _onTeamSelected = onTeamSelected;
@@ -48,7 +51,7 @@ public partial class TeamSelectionPage : ContentPage
 
         listView.ItemSelected += (s, e) =>
         {
-            if (e.SelectedItem is Models.TeamSummary team)
+            if (e.SelectedItem is TeamSummary team)
             {
                 _onTeamSelected?.Invoke(team);
                 // The callback runs before the page is popped, and the pop is not awaited.
