@@ -6,10 +6,10 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
-using Lanvavia.App.Models; // Added for MapMarker
+using Lanvavia.App.Models;
 using Lanvavia.App.Services;
-using System.Net; // Added for HttpStatusCode
-using System.Net.Http; // Added for HttpRequestException
+using System.Net;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Web;
 using Microsoft.Extensions.DependencyInjection;
@@ -667,12 +667,11 @@ public partial class HomePage : ContentPage, IQueryAttributable
 
                 // We are on a background thread here.
                 // Update UI must happen on Main Thread.
-                var liveData = data; 
                 // shouldCenterCamera is read and cleared inside the UI callback. Only the first
                 // update that reaches the map centres the camera closely.
                 MainThread.BeginInvokeOnMainThread(() => 
                 {
-                    UpdateMap(liveData, shouldCenterCamera);
+                    UpdateMap(data, shouldCenterCamera);
                     
                     // After first successful update, we stop forcing the close zoom
                     shouldCenterCamera = false; 
