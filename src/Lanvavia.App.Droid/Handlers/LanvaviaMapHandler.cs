@@ -12,7 +12,7 @@ using Java.Lang;
 using System.Linq;
 using AndroidGraphicsColor = Android.Graphics.Color;
 using AndroidGraphicsBitmap = Android.Graphics.Bitmap;
-using AndroidViewsAnimationsLinearInterpolator = Android.Views.Animations.LinearInterpolator;
+using LinearInterpolator = Android.Views.Animations.LinearInterpolator;
 
 namespace Lanvavia.App.Handlers;
 
@@ -302,7 +302,7 @@ public class LanvaviaMapHandler : ViewHandler<LanvaviaMap, MapView>
         animator.SetDuration(700);
         animator.RepeatMode = ValueAnimatorRepeatMode.Reverse;
         animator.RepeatCount = ValueAnimator.Infinite;
-        animator.SetInterpolator(new AndroidViewsAnimationsLinearInterpolator());
+        animator.SetInterpolator(new LinearInterpolator());
         
         animator.Update += (s, e) => 
         {
